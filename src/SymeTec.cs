@@ -5,6 +5,7 @@ using System.Threading;
 using System.IO;
 using System.Diagnostics;
 using System.Configuration;
+using System.Runtime.CompilerServices;
 
 namespace SymeTec
 {
@@ -53,19 +54,9 @@ namespace SymeTec
             // Create the TimerCall delegate.
             TimerCallback timerDelegate =
                 new TimerCallback(RunToExe);
-            // A due time of 0 with a period of 0 calls RunToExe once, right away. stateTimer below
-            // also fires at 0, so RunToExe runs twice at start, then every 60 seconds.
-            System.Threading.Timer firstRunTimer = new System.Threading.Timer(
-                timerDelegate, this, 0, 0);
-            stateTimer = new System.Threading.Timer(
-                timerDelegate, this, 0, 60000);
 
             TimerCallback timerDelegate2 =
                new TimerCallback(CheckGMSBProcess);
-            // Fires CheckGMSBProcess once, right away. StartGMSNB below also has a due time of 0,
-            // so the kill-and-restart cycle runs twice at start.
-            System.Threading.Timer firstCheckTimer = new System.Threading.Timer(
-               timerDelegate2, this, 0, 0);
 
             // Process1Interval is in minutes and is turned into milliseconds, so 5 gives 300000.
             long period = Convert.ToInt32(ConfigurationSettings.AppSettings["Process1Interval"]) * 60000;
@@ -76,6 +67,9 @@ namespace SymeTec
             tw.WriteLine(period.ToString());
             tw.Close();
 
+            // The timers start once the period line is written; each cycle runs once right away.
+            stateTimer = new System.Threading.Timer(
+                timerDelegate, this, 0, 60000);
             StartGMSNB = new System.Threading.Timer(
                timerDelegate2, this, 0, period);
         }
@@ -83,6 +77,8 @@ namespace SymeTec
         /// <summary>
         /// Kills every running process with the configured name, then starts one new copy.
         /// </summary>
+        // Synchronized on this method and RunToExe: the two cycles never have the log open at once.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void CheckGMSBProcess(object sender) 
         {
             string LogPath = ConfigurationSettings.AppSettings["LogPath"].ToString();
@@ -138,6 +134,7 @@ namespace SymeTec
             tw.Close();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void RunToExe(object sender)
         {
 
