@@ -146,9 +146,7 @@ namespace SymeTec
 
             int iHour;
             int iMinute; 
-            // A configured Hour of 12 or more is compared with the 24-hour clock, and a smaller
-            // one with the 12-hour clock. At 15:05, "hh" gives 3, so Hour 3 matches both 03:05 and
-            // 15:05.
+            // Hour is compared with the 24-hour clock, 0 to 23, so it names one hour of the day.
             if (Hour >= 12)
             {
                 iHour = Convert.ToInt16(DateTime.Now.ToString("HH"));
@@ -156,7 +154,7 @@ namespace SymeTec
             }
             else
             {
-                iHour = Convert.ToInt16(DateTime.Now.ToString("hh"));
+                iHour = Convert.ToInt16(DateTime.Now.ToString("HH"));
                 iMinute = Convert.ToInt16(DateTime.Now.ToString("mm"));
             } 
 
