@@ -54,7 +54,7 @@ namespace SymeTec
 		 //
 		 // serviceInstaller1
 		 //
-		 this.serviceInstaller1.ServiceName = "Service1";
+		 this.serviceInstaller1.ServiceName = "RunExe";
 		 this.serviceInstaller1.StartType = ServiceStartMode.Automatic;
 
 		 //
