@@ -86,52 +86,58 @@ namespace SymeTec
 
             try
             {
-                string processName = ConfigurationSettings.AppSettings["Process1StartName"].ToString();
-                processName = processName.ToUpper();
-                tw.WriteLine(processName + System.DateTime.Now.ToString());
-
-                // GetProcessesByName expects the name without the ".exe" extension.
-                Process[] oProcs = Process.GetProcessesByName(processName);
-
-                foreach (Process p in oProcs) 
+                try
                 {
-                    // Both sides are upper-cased, so the name match ignores case.
-                    if (p.ProcessName.ToUpper() == processName) 
+                    string processName = ConfigurationSettings.AppSettings["Process1StartName"].ToString();
+                    processName = processName.ToUpper();
+                    tw.WriteLine(processName + System.DateTime.Now.ToString());
+
+                    // GetProcessesByName expects the name without the ".exe" extension.
+                    Process[] oProcs = Process.GetProcessesByName(processName);
+
+                    foreach (Process p in oProcs) 
                     {
-                        // Refresh drops cached state so HasExited reflects the process as it is
-                        // now.
-                        p.Refresh();
+                        // Both sides are upper-cased, so the name match ignores case.
+                        if (p.ProcessName.ToUpper() == processName) 
+                        {
+                            // Refresh drops cached state so HasExited reflects the process as it is
+                            // now.
+                            p.Refresh();
 
-                        if (p.HasExited == false)
-                            p.Kill();
+                            if (p.HasExited == false)
+                                p.Kill();
+                        }
                     }
-                }
             
-            }
-            catch (Exception ex)
-            {
-                tw.WriteLine(ex.Message + System.DateTime.Now.ToString());
-            }
-            //---------------------------------------------
-            string processName1 = ConfigurationSettings.AppSettings["Process1StartName"].ToString();
-            // Processes that were just killed may still be exiting, so this count can be above
-            // zero.
-            Process[] oProcs1 = Process.GetProcessesByName(processName1);
+                }
+                catch (Exception ex)
+                {
+                    tw.WriteLine(ex.Message + System.DateTime.Now.ToString());
+                }
+                //---------------------------------------------
+                string processName1 = ConfigurationSettings.AppSettings["Process1StartName"].ToString();
+                // Processes that were just killed may still be exiting, so this count can be above
+                // zero.
+                Process[] oProcs1 = Process.GetProcessesByName(processName1);
 
-            tw.WriteLine(processName1 + " " + System.DateTime.Now.ToString());
-            tw.WriteLine(oProcs1.Length.ToString() + " " + System.DateTime.Now.ToString());
-            //---------------------------------------------
-            tw.WriteLine("--------------Start Process-------------" + System.DateTime.Now.ToString());
-            string Process1Start = ConfigurationSettings.AppSettings["Process1Name"].ToString();
-            string Process1Path = ConfigurationSettings.AppSettings["Process1Path"].ToString() + "\\" + Process1Start;
-            Process objProcess = new Process();
-            objProcess.StartInfo.FileName = Process1Path;
-            // WindowStyle only takes effect when UseShellExecute is true.
-            objProcess.StartInfo.UseShellExecute = true;
-            objProcess.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
-            objProcess.Start();
-            //-----------------------------------------------
-            tw.Close();
+                tw.WriteLine(processName1 + " " + System.DateTime.Now.ToString());
+                tw.WriteLine(oProcs1.Length.ToString() + " " + System.DateTime.Now.ToString());
+                //---------------------------------------------
+                tw.WriteLine("--------------Start Process-------------" + System.DateTime.Now.ToString());
+                string Process1Start = ConfigurationSettings.AppSettings["Process1Name"].ToString();
+                string Process1Path = ConfigurationSettings.AppSettings["Process1Path"].ToString() + "\\" + Process1Start;
+                Process objProcess = new Process();
+                objProcess.StartInfo.FileName = Process1Path;
+                // WindowStyle only takes effect when UseShellExecute is true.
+                objProcess.StartInfo.UseShellExecute = true;
+                objProcess.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                objProcess.Start();
+                //-----------------------------------------------
+            }
+            finally
+            {
+                tw.Close();
+            }
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -161,42 +167,47 @@ namespace SymeTec
             string LogPath = ConfigurationSettings.AppSettings["LogPath"].ToString();
             TextWriter tw = new StreamWriter(LogPath, true);
 
-            int systemday = GetDay();
-            int datameDay = Day;
-            int datamehour = Hour;
-            int systemhour = iHour;
-            int datameminute = Minute;
-            int systemminute = iMinute;
-
-            tw.WriteLine(systemday + " " + System.DateTime.Now.ToString());
-            tw.WriteLine(datameDay + " " + System.DateTime.Now.ToString());
-            tw.WriteLine(datamehour + " Configfile Hour");
-            tw.WriteLine(systemhour + " System Hour");
-
-            tw.WriteLine(datameminute + " Configfile Minute");
-            tw.WriteLine(systemminute + " System Minute");
-
-            // With the 60-second timer, this check is normally true on one tick in the matching
-            // minute.
-            if (systemday == datameDay && datamehour == systemhour && datameminute == systemminute) 
+            try
             {
-                tw.WriteLine("--------------Entered into Time-------------" + System.DateTime.Now.ToString());
-                Process p = new Process();
-                p.StartInfo.FileName = BatchPath;
-                p.StartInfo.UseShellExecute = false; 
-                p.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
-                p.StartInfo.CreateNoWindow = true; 
-                p.StartInfo.RedirectStandardInput = true;
-                p.StartInfo.RedirectStandardOutput = true;
-                p.Start();
-                // Output is drained before WaitForExit so a full output pipe cannot block the
-                // batch file.
-                p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
+                int systemday = GetDay();
+                int datameDay = Day;
+                int datamehour = Hour;
+                int systemhour = iHour;
+                int datameminute = Minute;
+                int systemminute = iMinute;
+
+                tw.WriteLine(systemday + " " + System.DateTime.Now.ToString());
+                tw.WriteLine(datameDay + " " + System.DateTime.Now.ToString());
+                tw.WriteLine(datamehour + " Configfile Hour");
+                tw.WriteLine(systemhour + " System Hour");
+
+                tw.WriteLine(datameminute + " Configfile Minute");
+                tw.WriteLine(systemminute + " System Minute");
+
+                // With the 60-second timer, this check is normally true on one tick in the matching
+                // minute.
+                if (systemday == datameDay && datamehour == systemhour && datameminute == systemminute) 
+                {
+                    tw.WriteLine("--------------Entered into Time-------------" + System.DateTime.Now.ToString());
+                    Process p = new Process();
+                    p.StartInfo.FileName = BatchPath;
+                    p.StartInfo.UseShellExecute = false; 
+                    p.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
+                    p.StartInfo.CreateNoWindow = true; 
+                    p.StartInfo.RedirectStandardInput = true;
+                    p.StartInfo.RedirectStandardOutput = true;
+                    p.Start();
+                    // Output is drained before WaitForExit so a full output pipe cannot block the
+                    // batch file.
+                    p.StandardOutput.ReadToEnd();
+                    p.WaitForExit();
+                }
+                //-------------------------------------------------------------            
             }
-            //-------------------------------------------------------------            
-             
-            tw.Close();  
+            finally
+            {
+                tw.Close();  
+            }
         }
         /// <summary>
         /// Maps the day to 1 for Sunday through 7 for Saturday. Every DayOfWeek name is covered, so
