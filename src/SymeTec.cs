@@ -238,6 +238,16 @@ namespace SymeTec
         protected override void OnStop()
         {
         }
+        // A pause stops both cycles; continuing starts them again as a start does.
+        protected override void OnPause()
+        {
+            stateTimer.Dispose();
+            StartGMSNB.Dispose();
+        }
+        protected override void OnContinue()
+        {
+            OnStart(null);
+        }
         public void Code()
         {
             string path = @"D:\abc.bat";
