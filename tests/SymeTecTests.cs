@@ -83,9 +83,14 @@ namespace SymeTec.Tests
         {
             if (DateTime.Now.Second > 50)
                 Thread.Sleep(10000);
-            DateTime now = DateTime.Now;
+            Assert.Equal((int)DateTime.Now.DayOfWeek + 1, SymeTec.GetDay());
+            // The batch runs in a zone where it is 18:xx, so Hour 6 would match on a 12-hour clock.
+            int offset = 18 - DateTime.UtcNow.Hour;
+            if (offset > 14)
+                offset -= 24;
+            Environment.SetEnvironmentVariable("TZ", "Etc/GMT" + (offset > 0 ? "-" : "+") + Math.Abs(offset));
+            DateTime now = DateTime.UtcNow.AddHours(offset);
             int day = (int)now.DayOfWeek + 1;
-            Assert.Equal(day, SymeTec.GetDay());
 
             SetTime(day, now.Hour, (now.Minute + 1) % 60);
             RunToExe();
