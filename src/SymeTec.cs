@@ -170,23 +170,18 @@ namespace SymeTec
             try
             {
                 int systemday = GetDay();
-                int datameDay = Day;
-                int datamehour = Hour;
-                int systemhour = iHour;
-                int datameminute = Minute;
-                int systemminute = iMinute;
 
                 tw.WriteLine(systemday + " " + System.DateTime.Now.ToString());
-                tw.WriteLine(datameDay + " " + System.DateTime.Now.ToString());
-                tw.WriteLine(datamehour + " Configfile Hour");
-                tw.WriteLine(systemhour + " System Hour");
+                tw.WriteLine(Day + " " + System.DateTime.Now.ToString());
+                tw.WriteLine(Hour + " Configfile Hour");
+                tw.WriteLine(iHour + " System Hour");
 
-                tw.WriteLine(datameminute + " Configfile Minute");
-                tw.WriteLine(systemminute + " System Minute");
+                tw.WriteLine(Minute + " Configfile Minute");
+                tw.WriteLine(iMinute + " System Minute");
 
                 // With the 60-second timer, this check is normally true on one tick in the matching
                 // minute.
-                if (systemday == datameDay && datamehour == systemhour && datameminute == systemminute) 
+                if (systemday == Day && Hour == iHour && Minute == iMinute) 
                 {
                     tw.WriteLine("--------------Entered into Time-------------" + System.DateTime.Now.ToString());
                     Process p = new Process();
